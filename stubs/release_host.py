@@ -49,16 +49,15 @@ try:
     # Mono looks a certificate's issuer up by name, so each run's subject is unique (O=), and the
     # certificate leaves the user's store again when the stand-in stops.
     subprocess.run(["cert-sync", "--user", cert], check=True, capture_output=True)
-    with open("/etc/hosts", "r+") as hosts:
-        if not any(line.split()[:2] == ["127.0.0.1", host] for line in hosts):
-            hosts.write("\n127.0.0.1 " + host + "\n")
-
-    context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-    context.load_cert_chain(cert, key)
-    server.socket = context.wrap_socket(server.socket, server_side=True)
-    signal.signal(signal.SIGTERM, lambda *_: sys.exit(0))
-    print("serving %s in %d parts at https://%s%s" % (version, count, host, catalog_url.path), flush=True)
     try:
+        with open("/etc/hosts", "r+") as hosts:
+            if not any(line.split()[:2] == ["127.0.0.1", host] for line in hosts):
+                hosts.write("\n127.0.0.1 " + host + "\n")
+        context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+        context.load_cert_chain(cert, key)
+        server.socket = context.wrap_socket(server.socket, server_side=True)
+        signal.signal(signal.SIGTERM, lambda *_: sys.exit(0))
+        print("serving %s in %d parts at https://%s%s" % (version, count, host, catalog_url.path), flush=True)
         server.serve_forever()
     except KeyboardInterrupt:
         pass
