@@ -123,9 +123,7 @@ public static class Installer
     // 压缩包内部路径必须仍位于游戏目录内，防止覆盖压缩包外的任意文件。
     public static string SafeEntry(string root, string entry)
     {
-        // These locals hide the static Home and Cache fields; here they only hold the root and the
-        // resolved entry path.
-        string slashed = entry.Replace('\\', '/'), Home, Cache;
+        string slashed = entry.Replace('\\', '/'), prefix, full;
         // Every entry must sit under the "RV-Traveling/" prefix, which is then stripped. A colon
         // would allow drive or stream syntax.
         if (!slashed.StartsWith("RV-Traveling/", StringComparison.Ordinal) || slashed.Contains(":")) throw new Exception("压缩包包含非法路径。");
@@ -133,12 +131,12 @@ public static class Installer
         // Segments ending in a dot or space are refused because Windows trims them, which would
         // let two different names map to one file.
         foreach (string part in slashed.Split('/')) if (part == "." || part == ".." || part.EndsWith(".") || part.EndsWith(" ")) throw new Exception("压缩包路径不安全。");
-        Home = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-        Cache = Path.GetFullPath(Path.Combine(Home, slashed.Replace('/', Path.DirectorySeparatorChar)));
+        prefix = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        full = Path.GetFullPath(Path.Combine(prefix, slashed.Replace('/', Path.DirectorySeparatorChar)));
         // After resolution the full path must equal the root or start with it. The root ends with
         // a separator, so a sibling folder whose name starts the same way does not match.
-        if (Cache != Home && !Cache.StartsWith(Home, StringComparison.OrdinalIgnoreCase)) throw new Exception("压缩包路径越界。");
-        return Cache;
+        if (full != prefix && !full.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) throw new Exception("压缩包路径越界。");
+        return full;
     }
 
     public static string Install(string target, string cache, Action<int, string> report, CancellationToken cancel)
