@@ -85,16 +85,16 @@ public static class Installer
             throw;
         }
     }
-    public static void ValidateRelease(Game Release)
+    public static void ValidateRelease(Game release)
     {
-        if (Release == null || Release.version == null || Release.sha256 == null ||
-            !Regex.IsMatch(Release.version, @"^\d+\.\d+\.\d+$") ||
-            !Regex.IsMatch(Release.sha256, "^[a-f0-9]{64}$") || Release.size <= 0 ||
-            Release.size > 2147483648L || Release.parts == null ||
-            Release.parts.Length == 0 || Release.parts.Length > 64)
+        if (release == null || release.version == null || release.sha256 == null ||
+            !Regex.IsMatch(release.version, @"^\d+\.\d+\.\d+$") ||
+            !Regex.IsMatch(release.sha256, "^[a-f0-9]{64}$") || release.size <= 0 ||
+            release.size > 2147483648L || release.parts == null ||
+            release.parts.Length == 0 || release.parts.Length > 64)
             throw new Exception("安装清单无效。");
         long sum = 0; Uri url;
-        foreach (var part in Release.parts)
+        foreach (var part in release.parts)
         {
             if (part == null || part.size <= 0 || !Uri.TryCreate(part.url, UriKind.Absolute, out url) ||
                 url.Scheme != "https" || url.Host != "gitee.com" || !string.IsNullOrEmpty(url.UserInfo) ||
@@ -105,7 +105,7 @@ public static class Installer
             // the total size exactly.
             sum = checked(sum + part.size);
         }
-        if (sum != Release.size) throw new Exception("安装清单大小不符。");
+        if (sum != release.size) throw new Exception("安装清单大小不符。");
     }
     public static readonly string Home = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RV-Traveling");
     public static readonly string Cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RV-Traveling-Setup");
@@ -141,23 +141,23 @@ public static class Installer
 
     public static string Install(string target, string cache, Action<int, string> report, CancellationToken cancel)
     {
-        Game Release = Installer.Release;
-        ValidateRelease(Release);
+        Game release = Release;
+        ValidateRelease(release);
         target = NormalizeTarget(target);
         if (File.Exists(target) || (Directory.Exists(target) && Directory.GetFileSystemEntries(target).Length > 0)) throw new Exception("请选择空文件夹。已有组件请使用组件内的更新功能：\n" + target);
         Directory.CreateDirectory(cache);
         // The work folder is named after the expected hash, so a rerun for the same release finds
         // parts it already downloaded, and a different release never reuses them.
-        string work = Path.Combine(cache, Release.sha256);
+        string work = Path.Combine(cache, release.sha256);
         Directory.CreateDirectory(work);
         string parent = Path.GetDirectoryName(Path.GetFullPath(target)); Directory.CreateDirectory(parent);
         string targetRoot = Path.GetPathRoot(parent), cacheRoot = Path.GetPathRoot(Path.GetFullPath(cache));
         // 同盘需要包、临时文件和最终目录同时存在；异盘系统盘缓存同样会短暂保存完整包。
-        long needed = Release.size * (string.Equals(targetRoot, cacheRoot, StringComparison.OrdinalIgnoreCase) ? 6 : 4);
+        long needed = release.size * (string.Equals(targetRoot, cacheRoot, StringComparison.OrdinalIgnoreCase) ? 6 : 4);
         var targetDrive = new DriveInfo(targetRoot); var cacheDrive = new DriveInfo(cacheRoot);
         // The cache drive separately needs twice the package size, for the parts plus the merged
         // package.zip.
-        if (targetDrive.AvailableFreeSpace < needed || cacheDrive.AvailableFreeSpace < Release.size * 2) throw new Exception("磁盘可用空间不足。安装盘建议保留 1.5 GB，系统盘保留 600 MB。");
+        if (targetDrive.AvailableFreeSpace < needed || cacheDrive.AvailableFreeSpace < release.size * 2) throw new Exception("磁盘可用空间不足。安装盘建议保留 1.5 GB，系统盘保留 600 MB。");
         string writeTest = Path.Combine(parent, ".rv-write-test-" + Guid.NewGuid().ToString("N"));
         try
         {
@@ -168,10 +168,10 @@ public static class Installer
         // 使用 TLS 1.2 下载。
         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
         long done = 0;
-        for (int index = 0; index < Release.parts.Length; index++)
+        for (int index = 0; index < release.parts.Length; index++)
         {
             cancel.ThrowIfCancellationRequested();
-            var item = Release.parts[index];
+            var item = release.parts[index];
             var partPath = Path.Combine(work, index + ".part");
             // A part is downloaded again only if it is missing or its length differs from the
             // catalog. Parts of the right length are kept as they are and are checked only by the
@@ -207,9 +207,9 @@ public static class Installer
                                 // Downloading takes 0 to 80 percent. For example, 50 MB done of
                                 // 200 MB reports 50*80/200 = 20. Updates are limited to about one
                                 // every 150 ms.
-                                report(Convert.ToInt32((done + partDone) * 80 / Release.size),
+                                report(Convert.ToInt32((done + partDone) * 80 / release.size),
                                     string.Format("正在下载 {0:F1} / {1:F1} MB（第 {2}/{3} 部分）",
-                                        (done + partDone) / 1048576.0, Release.size / 1048576.0, index + 1, Release.parts.Length));
+                                        (done + partDone) / 1048576.0, release.size / 1048576.0, index + 1, release.parts.Length));
                                 timer.Restart();
                             }
                         }
@@ -227,14 +227,14 @@ public static class Installer
                     // Each part gets three attempts, with waits of 1 s and then 2 s in between.
                     // Cancelling during a wait ends the loop at once.
                     if (attempt >= 3) throw;
-                    report((int)(done * 80 / Release.size), "网络暂时不可用，正在重试（" + attempt + "/3）…");
+                    report((int)(done * 80 / release.size), "网络暂时不可用，正在重试（" + attempt + "/3）…");
                     if (cancel.WaitHandle.WaitOne(attempt * 1000)) cancel.ThrowIfCancellationRequested();
                     continue;
                 }
                 break;
             }
             }
-            done += item.size; report((int)(done * 80 / Release.size), "已下载 " + (index + 1) + "/" + Release.parts.Length + " 部分");
+            done += item.size; report((int)(done * 80 / release.size), "已下载 " + (index + 1) + "/" + release.parts.Length + " 部分");
         }
         var package = Path.Combine(work, "package.zip");
         report(82, "正在合并并校验文件…");
@@ -242,7 +242,7 @@ public static class Installer
         using (var hash = SHA256.Create())
         {
             var buffer = new byte[128 * 1024];
-            for (int index = 0; index < Release.parts.Length; index++)
+            for (int index = 0; index < release.parts.Length; index++)
                 using (var part = File.OpenRead(Path.Combine(work, index + ".part")))
                 {
                     int count;
@@ -255,11 +255,11 @@ public static class Installer
                 }
             hash.TransformFinalBlock(new byte[0], 0, 0);
             string actual = BitConverter.ToString(hash.Hash).Replace("-", "").ToLowerInvariant();
-            if (actual != Release.sha256)
+            if (actual != release.sha256)
             {
                 // On a hash mismatch every part is deleted, because it is unknown which one is
                 // bad; the retry then downloads all of them again.
-                for (int index = 0; index < Release.parts.Length; index++) File.Delete(Path.Combine(work, index + ".part"));
+                for (int index = 0; index < release.parts.Length; index++) File.Delete(Path.Combine(work, index + ".part"));
                 throw new Exception("文件完整性校验失败。请点击重试，重新下载。");
             }
         }
@@ -288,7 +288,7 @@ public static class Installer
                 if (mode == 0xA000) throw new Exception("压缩包包含符号链接。");
                 // The running total is checked so a small archive cannot expand to more than four
                 // times the package size. The checked addition throws instead of wrapping.
-                expanded = checked(expanded + entry.Length); if (expanded > Release.size * 4) throw new Exception("解压大小超出限制。");
+                expanded = checked(expanded + entry.Length); if (expanded > release.size * 4) throw new Exception("解压大小超出限制。");
                 if (entry.FullName.EndsWith("/")) Directory.CreateDirectory(destination);
                 else
                 {
