@@ -112,10 +112,10 @@ public static class Installer
 
     static void RemoveWork(string path, string parent)
     {
-        string full = Path.GetFullPath(path), root;
+        string full = Path.GetFullPath(path);
         // A separator is appended before the prefix test, so a sibling folder whose name starts
         // with the same letters is rejected.
-        root = Path.GetFullPath(parent).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        string root = Path.GetFullPath(parent).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase)) throw new Exception("临时目录路径无效。");
         if (Directory.Exists(full)) Directory.Delete(full, true);
     }
