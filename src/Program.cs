@@ -375,7 +375,7 @@ public static class Installer
                 bool protectedUse = false;
                 // A second install into the now-filled folder must throw. That proves an existing
                 // install is never overwritten.
-                try { Install(Path.Combine(test, "app"), Path.Combine(test, "cache"), (p, s) => {}, CancellationToken.None); }
+                try { Install(app, cache, (p, s) => {}, CancellationToken.None); }
                 catch { protectedUse = true; }
                 if (!protectedUse) throw new Exception("Existing install overwritten");
                 log.WriteLine("PASS: public download, SHA256, extraction, shortcut, traversal rejection, existing installation protection");
